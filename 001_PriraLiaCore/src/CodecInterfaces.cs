@@ -24,20 +24,31 @@ public interface IScreenSource : IDisposable
 
 public interface IFrameEncoder : IDisposable
 {
+    /// <summary>
+    /// Returns the bytes sent as a Frame message payload.
+    /// </summary>
     byte[] Encode(FrameBuffer frame);
 }
 
 public interface IFrameDecoder : IDisposable
 {
+    /// <summary>
+    /// Takes what IFrameEncoder.Encode produced on the other end.
+    /// </summary>
     FrameBuffer Decode(byte[] data);
 }
 
 /// <summary>Injects operator input into the host desktop.</summary>
 public interface IInputSink
 {
-    /// <summary>Selected monitor and the whole virtual desktop.</summary>
+    /// <summary>Selected monitor and the whole virtual desktop.
+    /// Input coordinates are relative to this monitor region inside the virtual desktop.
+    /// </summary>
     void SetCaptureRegion(ScreenRect monitor, ScreenRect virtualDesktop);
 
+    /// <summary>
+    /// nx and ny are normalized coordinates, mapped through the region set by SetCaptureRegion.
+    /// </summary>
     void MouseMove(int nx, int ny);
 
     void MouseButton(int button, bool down);

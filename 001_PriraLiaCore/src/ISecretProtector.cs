@@ -3,10 +3,15 @@
  */
 namespace PriraLia.Core;
 
-/// <summary>Protects secrets at rest.</summary>
+/// <summary>Protects secrets at rest.
+/// At-rest protection for secrets such as the identity key and the pinned-device store.
+/// </summary>
 public interface ISecretProtector
 {
     byte[] Protect(byte[] data);
 
+    /// <summary>
+    /// Must reverse Protect. Callers treat any exception as an unreadable store.
+    /// </summary>
     byte[] Unprotect(byte[] data);
 }

@@ -4,10 +4,16 @@
  */
 namespace PriraLia.Core;
 
-/// <summary>Authenticated, encrypted message channel between controller and host.</summary>
+/// <summary>Authenticated, encrypted message channel between controller and host.
+/// Encrypted, authenticated, ordered message transport.
+/// </summary>
 public interface ISecureChannel : IDisposable
 {
+    /// <summary>
+    /// Implementations must keep messages in order, since the receiver depends on sequence.
+    /// </summary>
     void Send(MessageType type, ReadOnlySpan<byte> payload);
 
+    /// <summary>Blocks until a message arrives; false on disconnect.</summary>
     bool Receive(out MessageType type, out byte[] payload);
 }

@@ -4,6 +4,10 @@
  */
 namespace PriraLia.Core;
 
+/// <summary>
+/// The first byte of every message's plaintext. These values are the first plaintext byte on the
+/// wire. Changing one breaks compatibility with the peer.
+/// </summary>
 public enum MessageType : byte
 {
     /// <summary>

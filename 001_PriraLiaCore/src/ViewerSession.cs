@@ -12,7 +12,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using PriraLia.Core.Security;
-using PriraLia.Core.Capture;
 
 namespace PriraLia.Core
 {
@@ -65,7 +64,7 @@ namespace PriraLia.Core
                     _lastRecvTick = Environment.TickCount64;
                     switch (type)
                     {
-                        case MessageType.ScreenInfo: RemoteSizeKnown?.Invoke(ReadInt(payload, 0), ReadInt(payload, 4)); break;
+                        case MessageType.Hello: RemoteSizeKnown?.Invoke(ReadInt(payload, 0), ReadInt(payload, 4)); break;
                         case MessageType.Frame: FrameReceived?.Invoke(_decoder.Decode(payload)); break;
                         // Host pings are answered here, and every message, Pong included,
                         // refreshes the receive tick above.

@@ -5,8 +5,6 @@ using System.Text;
 
 namespace PriraLia.Core.Security;
 
-public enum TrustStatus { New, Known, Changed }
-
 /// <summary>
 /// Pinned peers, keyed by device ID. The public key itself is what's stored — the ID is derived from it, so
 /// the key is the identity and the ID is only a convenient handle for it.

@@ -150,7 +150,9 @@ public sealed class PinGate
         catch (Exception ex)
         {
             // If the machine-wide write is refused, fall back to a per-user
-            // path so brute-force lockout is not silently lost.
+            // path so brute-force lockout is not silently lost. A failed save must not throw into
+            // the pairing path: an unwritable path is exactly what lets an attacker wind this back
+            // to zero between guesses.
             if (!_loggedFallback)
             {
                 _loggedFallback = true;

@@ -20,6 +20,9 @@ namespace PriraLia.Core.Security;
 /// where the plaintext is 1 type byte + payload.
 ///
 /// Every message authenticates; a tampered frame ends the receive.
+///
+/// The nonce is never transmitted: both ends derive it from the message's position in the
+/// stream, so there is nothing to forge or replay and no nonce overhead.
 /// </summary>
 public sealed class SecureChannel : ISecureChannel
 {
@@ -107,7 +110,9 @@ public sealed class SecureChannel : ISecureChannel
         {
             return false;
         }
-        // A failed decrypt returns before this line, so it never advances the counter.
+        // A failed decrypt returns before this line, so it never advances the counter. On a false
+        // return the stream position is already past the frame, so callers should treat false as
+        // fatal.
         _recvCtr++;
 
         // Any byte value is returned as the type, including values that MessageType does not name.
@@ -120,7 +125,8 @@ public sealed class SecureChannel : ISecureChannel
     {
         salt4.CopyTo(nonce12);
         // Nonce layout: bytes 0–3 hold the salt and bytes 4–11 the big-endian counter, so counter
-        // 1 ends in 00 00 00 00 00 00 00 01.
+        // 1 ends in 00 00 00 00 00 00 00 01. The two directions must use different salts if the
+        // keys are shared.
         BinaryPrimitives.WriteUInt64BigEndian(nonce12[4..], ctr);
     }
 
