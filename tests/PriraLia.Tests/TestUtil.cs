@@ -31,6 +31,17 @@ static class TestUtil
         return (client.GetStream(), server.GetStream());
     }
 
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public static IdentityKeyStore NewIdentity() => IdentityKeyStore.LoadOrCreate(Path.Combine(TempDir(), "identity.key"));
+
     /// Two SecureChannels over a socket pair, each one's send key the other's receive key.
     public static (SecureChannel A, SecureChannel B) ChannelPair()
     {
