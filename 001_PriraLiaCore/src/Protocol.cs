@@ -57,4 +57,7 @@ public static class Protocol
 
     /// <summary>How long either side waits for the other to authenticate.</summary>
     public const int HandshakeTimeoutMs = 120_000;
+
+    /// <summary>The TCP port a host listens on for direct connections.</summary>
+    public const int DefaultPort = 47420;
 }
