@@ -1,17 +1,19 @@
-// The short example of Core: a host that serves the folder stand-in desktop over direct TCP.
-// Usage: <folder> [port] [pin]
+// The short example of Core: a host that serves the folder stand-in desktop over direct TCP and,
+// when a relay server is given, through the rendezvous relay too.
+// Usage: <folder> [port] [pin] [relay host:port]
 using PriraLia.Core;
 using PriraLia.Core.Security;
 using PriraLia.Stubs.Desktop;
 
 if (args.Length < 1)
 {
-    Console.Error.WriteLine("usage: <folder of monitor images> [port] [pin]");
+    Console.Error.WriteLine("usage: <folder of monitor images> [port] [pin] [relay host:port]");
     return 2;
 }
 string folder = args[0];
 int port = args.Length > 1 ? int.Parse(args[1]) : Protocol.DefaultPort;
-string? pin = args.Length > 2 ? args[2] : null;
+string? pin = args.Length > 2 && args[2].Length > 0 ? args[2] : null;
+string? relay = args.Length > 3 ? args[3] : null;
 
 using var identity = IdentityKeyStore.LoadOrCreate(MachinePaths.Identity);
 Console.WriteLine($"Device ID:   {identity.DeviceId}");
@@ -22,6 +24,18 @@ var gate = new PinGate();
 
 using var listener = new TcpTransportListener(port);
 Console.WriteLine($"Listening on port {port}" + (pin is null ? " (no PIN)" : ""));
+if (relay is not null)
+{
+    int colon = relay.LastIndexOf(':');
+    var relayListener = new RelayHostListener(relay[..colon], int.Parse(relay[(colon + 1)..]), identity.DeviceId);
+    Console.WriteLine($"Registered {identity.DeviceId} with the relay at {relay}");
+    new Thread(() =>
+    {
+        while (relayListener.Accept() is { } relayed)
+            new Thread(() => Serve(relayed, "the relay")) { IsBackground = true }.Start();
+        Console.WriteLine("The relay's control link closed");
+    }) { IsBackground = true }.Start();
+}
 while (listener.Accept(out var remote) is { } transport)
     new Thread(() => Serve(transport, remote?.ToString() ?? "?")) { IsBackground = true }.Start();
 return 0;
