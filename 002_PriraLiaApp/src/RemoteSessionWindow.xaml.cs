@@ -166,16 +166,16 @@ public partial class RemoteSessionWindow : Window
 
     private void ApplyHostStatus(CaptureState state, string? detail)
     {
-        // Locked keeps the live picture and adds a pill. Stale covers the picture with the scrim.
-        // Any other state clears both. For Stale, a null or blank detail falls back to the default
+        // SecureDesktop keeps the live picture and adds a pill. Unavailable covers the picture with
+        // the scrim. Any other state clears both. For Unavailable, a null or blank detail falls back to the default
         // explanation.
         switch (state)
         {
-            case CaptureState.Locked:
+            case CaptureState.SecureDesktop:
                 SetScrim(false, null, null);
                 SetPill("🔒  Remote PC is locked — sign in on this screen to continue");
                 break;
-            case CaptureState.Stale:
+            case CaptureState.Unavailable:
                 SetPill(null);
                 SetScrim(true, "Remote screen unavailable",
                     string.IsNullOrWhiteSpace(detail)
