@@ -44,7 +44,7 @@ public sealed class RelayServer : IDisposable
         {
             TcpClient client;
             try { client = _listener.AcceptTcpClient(); }
-            catch (Exception ex) when (ex is SocketException or ObjectDisposedException) { return; }
+            catch (Exception ex) when (ex is SocketException or ObjectDisposedException or InvalidOperationException) { return; }
             new Thread(() => Handle(client)) { IsBackground = true }.Start();
         }
     }
