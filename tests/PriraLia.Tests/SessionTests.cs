@@ -159,9 +159,8 @@ public class SessionTests
         desktop.Detail = "";
         desktop.CaptureOverride = null;
         Await(link, e => e.StartsWith("frame"));
-        desktop.CaptureOverride = () => FakeDesktop.Solid(64, 48, 0);
-        Thread.Sleep(200);
         while (link.Events.TryTake(out _)) { }
+        desktop.CaptureOverride = () => FakeDesktop.Solid(64, 48, 0);
         Thread.Sleep(500);
         Assert.DoesNotContain(link.Events.ToArray(), e => e.StartsWith("frame"));
 
