@@ -167,8 +167,8 @@ public partial class RemoteSessionWindow : Window
     private void ApplyHostStatus(CaptureState state, string? detail)
     {
         // SecureDesktop keeps the live picture and adds a pill. Unavailable covers the picture with
-        // the scrim. Any other state clears both. For Unavailable, a null or blank detail falls back to the default
-        // explanation.
+        // the scrim. Any other state clears both. For Unavailable, a null or blank detail falls back
+        // to the default explanation.
         switch (state)
         {
             case CaptureState.SecureDesktop:
