@@ -77,16 +77,25 @@ public class KnownDevicesTests
     }
 
     [Fact]
-    public void FlippedByte_IsTamperSuspected_WithNoPins()
+    public void FlippedByte_IsTamperSuspected_WithNoPins_AndTheFileIsKept()
     {
         var path = Path.Combine(TestUtil.TempDir(), "known.dat");
         KnownDevices.Load(path).Remember("TESTDEVICE02", [1, 2, 3]);
         var bytes = File.ReadAllBytes(path);
         bytes[^1] ^= 0x01;
         File.WriteAllBytes(path, bytes);
-        var reloaded = KnownDevices.Load(path);
-        Assert.True(reloaded.TamperSuspected);
-        Assert.Equal(TrustStatus.New, reloaded.Check("TESTDEVICE02", [1, 2, 3]));
+        var saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"); // the per-user store's root
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestUtil.TempDir());
+        try
+        {
+            var reloaded = KnownDevices.Load(path);
+            Assert.True(reloaded.TamperSuspected);
+            Assert.Equal(TrustStatus.New, reloaded.Check("TESTDEVICE02", [1, 2, 3]));
+            reloaded.Remember("TESTDEVICE03", [4, 5, 6]);
+            Assert.Equal(bytes, File.ReadAllBytes(path));
+            Assert.Equal(TrustStatus.Known, KnownDevices.Load(path).Check("TESTDEVICE03", [4, 5, 6]));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", saved); }
     }
 }
 

@@ -25,6 +25,7 @@ public sealed class KnownDevices
     private readonly ISecretProtector _protector;
     private string _writePath;
     private bool _loggedFallback;
+    private readonly HashSet<string> _undecryptable = new(StringComparer.Ordinal); // stores left as they are
 
     /// <summary>
     /// Set when an on-disk store existed but could not be decrypted, so some pins were not loaded. The
@@ -74,6 +75,7 @@ public sealed class KnownDevices
             // Include the failure class. "Could not read" and "this machine is not me" send an operator to
             // completely different places.
             TamperSuspected = true;
+            _undecryptable.Add(path);
             DiagLog.Write($"known-devices: {path} failed its integrity check ({ex.GetType().Name}) — " +
                           $"discarding those pins. Devices from it will be treated as new.");
             // This returns before touching _map, so an undecryptable file adds nothing while
@@ -141,6 +143,8 @@ public sealed class KnownDevices
         catch (Exception ex) { DiagLog.Write($"known-devices: could not protect the store, pins NOT saved — {ex.Message}"); return; }
         try
         {
+            // A store that failed to decrypt is never overwritten: writes go to the other store.
+            if (_undecryptable.Contains(_writePath)) throw new IOException($"{_writePath} failed its integrity check");
             Directory.CreateDirectory(Path.GetDirectoryName(_writePath)!);
             File.WriteAllBytes(_writePath, blob);
         }
@@ -151,6 +155,7 @@ public sealed class KnownDevices
             if (_writePath == _userPath) { DiagLog.Write($"known-devices: could not persist pins — {ex.Message}"); return; }
             if (!_loggedFallback) { _loggedFallback = true; DiagLog.Write($"known-devices: shared store not writable ({ex.Message}) — falling back to per-user pins"); }
             _writePath = _userPath;
+            if (_undecryptable.Contains(_writePath)) { DiagLog.Write($"known-devices: could not persist pins at all — {_writePath} failed its integrity check"); return; }
             try { Directory.CreateDirectory(Path.GetDirectoryName(_writePath)!); File.WriteAllBytes(_writePath, blob); }
             catch (Exception ex2) { DiagLog.Write($"known-devices: could not persist pins at all — {ex2.Message}"); }
         }
