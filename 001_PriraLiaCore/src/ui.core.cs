@@ -183,13 +183,16 @@ public sealed class FileReceiver
         try { File.Move(_tempPath!, final); }
         catch
         {
-            // Fallback: copy + delete.
-            try { File.Copy(_tempPath!, final, true); File.Delete(_tempPath!); } catch { }
+            // Fallback: copy + delete. When that fails too nothing was saved: no Completed.
+            try { File.Copy(_tempPath!, final, true); }
+            catch (Exception ex) { DiagLog.Write($"file: could not save {_name} in {saveDir} — {ex.Message}"); Abort(); return; }
+            try { File.Delete(_tempPath!); } catch { }
         }
         Completed?.Invoke(final);
     }
 
-    private void Abort()
+    /// Drops a file still arriving: closes and deletes its temp file.
+    internal void Abort()
     {
         try { _fs?.Dispose(); } catch { }
         _fs = null;

@@ -208,7 +208,7 @@ public class FileTransferTests
     }
 
     [Fact]
-    public void Send_LandsInSaveFolder_WithClashAndUnsafeNamesHandled()
+    public void Send_LandsInSaveFolder_WithClashAndUnsafeNamesHandled_AndAFailedSaveUnreported()
     {
         var src = TestUtil.TempDir();
         var dest = TestUtil.TempDir();
@@ -232,6 +232,10 @@ public class FileTransferTests
             receiver.OnOffer(Offer("../evil/name.txt", 0));
             receiver.OnEnd();
             Assert.Equal(Path.Combine(dest, ".._evil_name.txt"), paths[2]);
+
+            FileTransfer.SaveFolder = () => file; // a file, so nothing can be saved in it
+            FileTransfer.Send(channel, file);
+            Assert.Equal(3, paths.Count);
         }
         finally { FileTransfer.SaveFolder = saved; }
     }
