@@ -80,11 +80,12 @@ namespace PriraLia.Core
                     }
                 }
             }
-            catch (Exception ex) { reason = _timedOut ? "timed out" : ex.GetType().Name; }
+            catch (Exception ex) { reason = _timedOut ? "timed out" : _running ? ex.GetType().Name : "closed"; }
             finally
             {
                 // A timeout reaches this point as an exception from the disposed transport, which
-                // the catch above reports as "timed out" instead of the exception name.
+                // the catch above reports as "timed out" instead of the exception name; an exception
+                // after a local Stop or Dispose (a disposed decoder, say) is reported as "closed".
                 _running = false;
                 if (_timedOut) DiagLog.Write("viewer: link went silent — treating the session as dropped");
                 Closed?.Invoke(reason);
@@ -153,6 +154,6 @@ namespace PriraLia.Core
         /// only after its next message or the end of the stream.
         /// </summary>
         public void Stop() => _running = false;
-        public void Dispose() { Stop(); _decoder.Dispose(); }
+        public void Dispose() { Stop(); _fileReceiver.Abort(); _decoder.Dispose(); }
     }
 }

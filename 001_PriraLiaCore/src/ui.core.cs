@@ -546,6 +546,7 @@ public sealed class HostSession : IDisposable
     public void Dispose()
     {
         Stop();
+        _fileReceiver.Abort();
         _screen.Dispose();
         _encoder.Dispose();
     }
