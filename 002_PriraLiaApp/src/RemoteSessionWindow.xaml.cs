@@ -516,10 +516,12 @@ public partial class RemoteSessionWindow : Window
         if (!e.Data.GetDataPresent(DataFormats.FileDrop)) return;
         var files = (string[])e.Data.GetData(DataFormats.FileDrop)!;
         int n = 0;
-        // File.Exists is false for directories, so dropped folders are skipped.
+        string? first = null;
+        // File.Exists is false for directories, so dropped folders are skipped and the single-file
+        // toast names the file that was sent.
         foreach (var f in files)
-            if (File.Exists(f)) { Session.SendFile(f); n++; }
-        if (n == 1) ShowToast("Sending  " + Path.GetFileName(files[0]) + " …");
+            if (File.Exists(f)) { Session.SendFile(f); first ??= f; n++; }
+        if (n == 1) ShowToast("Sending  " + Path.GetFileName(first) + " …");
         else if (n > 1) ShowToast($"Sending {n} files …");
     }
 
