@@ -42,8 +42,8 @@ public sealed class KnownDevices
 
     /// <summary>
     /// Loads pins from BOTH the machine-wide store and the current user's. Pins are written to the shared
-    /// store, and to the per-user one when the shared store isn't writable. Entries from both are merged;
-    /// a conflicting key for the same ID is logged and the machine-wide entry wins.
+    /// store, and to the per-user one when the shared store isn't writable or failed to decrypt. Entries
+    /// from both are merged; a conflicting key for the same ID is logged and the machine-wide entry wins.
     /// </summary>
     public static KnownDevices Load(string? path = null, ISecretProtector? protector = null)
     {
