@@ -22,14 +22,14 @@ internal static class NetTuning
             // First probe after 10 s idle, then every 5 s, giving up after 4
             // missed probes. (The OS default — 2 hours — is far too slow.)
             Try(() => s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 10));
-            Try(() => s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.BlockSource, 5));  // same option id as TCP_KEEPINTVL on Windows
-            Try(() => s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.DontRoute, 4));    // TCP_KEEPCNT = 4
+            Try(() => s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 5));
+            Try(() => s.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 4));
         }
         if (timeouts)
         {
             // A send blocking this long means a peer that stopped reading (or a
             // dead path the socket hasn't noticed) — fail, never hang.
-            Try(() => s.SendTimeout = 20_000);
+            Try(() => s.SendTimeout = Protocol.SocketTimeoutMs);
         }
     }
 
