@@ -121,12 +121,12 @@ public sealed class HostSession : IDisposable
     private bool Tick(ISecureChannel channel)
     {
         long now = Environment.TickCount64;
-        if (now - _lastRecvTick > 12_000)
+        if (now - _lastRecvTick > Protocol.PeerTimeoutMs)
         {
             Log("session: viewer went silent for " + (now - _lastRecvTick) + "ms — ending the session");
             return false;
         }
-        if (now - _lastSendTick > 3_000)
+        if (now - _lastSendTick > Protocol.HeartbeatIntervalMs)
         {
             try { channel.Send(MessageType.Ping, []); _lastSendTick = now; }
             catch { return false; }
@@ -153,7 +153,7 @@ public sealed class HostSession : IDisposable
         detail ??= "";
         long now = Environment.TickCount64;
         bool changed = state != _reportedState || detail != _reportedDetail;
-        bool keepalive = state != CaptureState.Active && now - _lastStatusTick > 3_000;
+        bool keepalive = state != CaptureState.Active && now - _lastStatusTick > Protocol.HeartbeatIntervalMs;
         if (!changed && !keepalive) return;
 
         if (changed)

@@ -86,7 +86,7 @@ public sealed class SavedConnections
     /// length, empty or null, is returned unchanged.
     /// </summary>
     public static string Display(string? canonicalId)
-        => string.IsNullOrEmpty(canonicalId) || canonicalId.Length != 12 ? canonicalId!
+        => string.IsNullOrEmpty(canonicalId) || canonicalId.Length != IdentityKeyStore.DeviceIdChars ? canonicalId!
          : canonicalId[..4] + "-" + canonicalId.Substring(4, 4) + "-" + canonicalId.Substring(8, 4);
 
     private static string? NormalizeOrNull(string? id) => IdentityKeyStore.NormalizeDeviceId(id);

@@ -116,8 +116,8 @@ namespace PriraLia.Core
                 // than 12,000 ms with no message, the link is declared dead, which lands 12 to
                 // 12.5 s after the last message because of the 500 ms polling. Disposing the
                 // transport is what unblocks ReceiveLoop.
-                if (now - _lastRecvTick > 12_000) { _timedOut = true; _running = false; try { _transport?.Dispose(); } catch { } return; }
-                if (now - _lastSendTick > 3_000) Send(MessageType.Ping, Array.Empty<byte>());
+                if (now - _lastRecvTick > Protocol.PeerTimeoutMs) { _timedOut = true; _running = false; try { _transport?.Dispose(); } catch { } return; }
+                if (now - _lastSendTick > Protocol.HeartbeatIntervalMs) Send(MessageType.Ping, Array.Empty<byte>());
             }
         }
         public void SendMouseMove(int nx, int ny) { var b = new byte[8]; WriteInt(b, 0, Math.Clamp(nx, 0, 65535)); WriteInt(b, 4, Math.Clamp(ny, 0, 65535)); Send(MessageType.MouseMove, b); }
