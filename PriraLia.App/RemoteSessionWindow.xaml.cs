@@ -19,17 +19,17 @@ namespace PriraLia.App;
 
 public partial class RemoteSessionWindow : Window
 {
-    private MainWindow.SessionBundle _bundle;     // swappable: Phase 2 reconnect
-    /// <summary>
-    /// Runs on the background reconnect thread. A null result or an exception counts as a failed
-    /// attempt, and the loop tries again.
-    /// </summary>
-    private readonly Func<MainWindow.SessionBundle> _reconnect;
     /// <summary>
     /// Holds the session, channel and transport currently in use. The reconnect thread replaces it
     /// with a new bundle, and every handler reaches it through Session, so input always goes to the
     /// latest session.
     /// </summary>
+    private MainWindow.SessionBundle _bundle;
+    /// <summary>
+    /// Runs on the background reconnect thread. A null result or an exception counts as a failed
+    /// attempt, and the loop tries again.
+    /// </summary>
+    private readonly Func<MainWindow.SessionBundle> _reconnect;
     private readonly HashSet<ushort> _keysDown = new();
     private WriteableBitmap? _wb;
     private DispatcherTimer? _toastTimer;
@@ -160,7 +160,7 @@ public partial class RemoteSessionWindow : Window
         _wb.WritePixels(new Int32Rect(0, 0, f.Width, f.Height), f.Bgra, f.Stride, 0);
     }
 
-    // ---------- Phase 3: lock screen + stale frames ----------
+    // ---------- lock screen + stale frames ----------
     private void OnHostStatus(CaptureState state, string detail)
         => Dispatcher.BeginInvoke(new Action(() => ApplyHostStatus(state, detail)));
 
@@ -346,7 +346,7 @@ public partial class RemoteSessionWindow : Window
             {
                 Content = "Screen " + (i + 1),
                 Margin = new Thickness(3, 0, 3, 0),
-                Padding = new Thickness(RevealBand, 5, RevealBand, 5),
+                Padding = new Thickness(12, 5, 12, 5),
                 Foreground = Brushes.White,
                 Background = i == current
                     ? new SolidColorBrush(Color.FromRgb(124, 92, 255))

@@ -14,7 +14,7 @@ using System.Net.Sockets;
 namespace PriraLia.Core;
 
 /// <summary>
-/// A PC Far session carried through the rendezvous relay (spec §4.6). Unlike a direct TCP
+/// A PC Far session carried through the rendezvous relay. Unlike a direct TCP
 /// connection, both machines dial OUTWARD to a public rendezvous server; the server then joins
 /// their two sockets byte-for-byte. From there the stream is identical to a direct one, so the
 /// handshake, encryption and everything above it are unchanged — the relay sees only
