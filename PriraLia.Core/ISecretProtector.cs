@@ -3,7 +3,7 @@
  */
 namespace PriraLia.Core;
 
-/// <summary>Protects secrets at rest.
+/// <summary>
 /// At-rest protection for secrets such as the identity key and the pinned-device store.
 /// </summary>
 public interface ISecretProtector

@@ -4,8 +4,8 @@
  */
 namespace PriraLia.Core;
 
-/// <summary>Authenticated, encrypted message channel between controller and host.
-/// Encrypted, authenticated, ordered message transport.
+/// <summary>
+/// Authenticated, encrypted, ordered message channel between controller and host.
 /// </summary>
 public interface ISecureChannel : IDisposable
 {

@@ -7,7 +7,6 @@ namespace PriraLia.Core.Security;
 public enum TrustStatus { New, Known, Changed }
 
 /// <summary>
-/// What a controller is allowed to do over a session.
 /// What a client is allowed to do once the host has let it in.
 /// </summary>
 [Flags]
