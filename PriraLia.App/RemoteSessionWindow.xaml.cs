@@ -226,7 +226,7 @@ public partial class RemoteSessionWindow : Window
 
         // A dedicated background thread keeps the waits and the blocking _reconnect call off the
         // UI thread, and it does not keep the process alive on exit.
-        var t = new System.Threading.Thread(() =>
+        var t = new Thread(() =>
         {
             try
             {
@@ -528,12 +528,11 @@ public partial class RemoteSessionWindow : Window
     // ---------- input ----------
     private void Screen_MouseMove(object sender, MouseEventArgs e)
     {
-        var img = Screen;
-        double w = img.ActualWidth, h = img.ActualHeight;
+        double w = Screen.ActualWidth, h = Screen.ActualHeight;
         // Before layout or the first frame, the image has zero size, and returning here avoids
         // dividing by zero.
         if (w <= 0 || h <= 0) return;
-        var p = e.GetPosition(img);
+        var p = e.GetPosition(Screen);
         // Hover near the very top edge of the screen also brings the dock back.
         if (p.Y <= RevealBand) RevealDock(2);
         // Scales to the 0–65535 range across the image's displayed size. For example, x = 640 on a
